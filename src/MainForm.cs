@@ -607,7 +607,7 @@ namespace softoken_signing
                                 // Kiểm tra rỗng file
                                 if (!string.IsNullOrEmpty(jsonDataString))
                                 {
-                                    bool result = PdfSigner.SignPdf(certificate, Convert.FromBase64String(jsonDataString), DateTime.Now, out fileContent);
+                                    bool result = PdfSigner.SignPdf(certificate, Convert.FromBase64String(jsonDataString), DateTime.Now, ref fileContent);
                                     if (result)
                                     {
                                         if (fileContent != null)
@@ -761,7 +761,7 @@ namespace softoken_signing
 
                         try
                         {
-                            client.Process("token", thongTinToChuc.username, thongTinToChuc.password, "serviceId", "IC200", XmlCTTaoGiaoDichCuoi, CompressFile.Compressbyte(Encoding.UTF8.GetBytes(dataOut)), out outputValues);
+                            client.Process("token", thongTinToChuc.username, thongTinToChuc.password, "serviceId", "IC200", XmlCTTaoGiaoDichCuoi, CompressFile.Compressbyte(Encoding.UTF8.GetBytes(dataOut)), ref outputValues);
                         }
                         catch (Exception ec)
                         {
@@ -917,7 +917,7 @@ namespace softoken_signing
                         //Kiểm tra rỗng file
                         if (!string.IsNullOrEmpty(jsonDataString))
                         {
-                            bool result = PdfSigner.SignPdf(certificate, Convert.FromBase64String(jsonDataString), DateTime.Now, out fileContent);
+                            bool result = PdfSigner.SignPdf(certificate, Convert.FromBase64String(jsonDataString), DateTime.Now, ref fileContent);
                             if (result)
                             {
                                 if (fileContent != null)
@@ -979,7 +979,7 @@ namespace softoken_signing
 
                     try
                     {
-                        client.Process("token", "", "", "serviceId", "IC101", strRecord, CompressFile.Compressbyte(Encoding.UTF8.GetBytes(dataOut)), out outputValues);
+                        client.Process("token", "", "", "serviceId", "IC101", strRecord, CompressFile.Compressbyte(Encoding.UTF8.GetBytes(dataOut)), ref outputValues);
                     }
                     catch (Exception ex)
                     {

@@ -306,6 +306,60 @@ namespace softoken_signing.IVAN
     }
 
     /// <summary>
+    /// Nội dung hồ sơ đăng ký lao động (phần NoiDung của HosoDKLD)
+    /// </summary>
+    public class NoiDungDK
+    {
+        public string TenCoQuan { get; set; }
+        public string MaCoQuan { get; set; }
+        public string LoaiDoiTuong { get; set; }
+        public string TenDoiTuong { get; set; }
+        public string MaSoThue { get; set; }
+        public string MaSoBHXH { get; set; }
+        public string DienThoai { get; set; }
+        public string Email { get; set; }
+        public string NguoiLienHe { get; set; }
+        public string DiaChi { get; set; }
+        public string DiaChiLienHe { get; set; }
+        public string DienThoaiLienHe { get; set; }
+        public string NgayLap { get; set; }
+        public string NgayDangKy { get; set; }
+        public string MaIVan { get; set; }
+        public string TenIVan { get; set; }
+        public string PTNhanKetQua { get; set; }
+
+        [System.Xml.Serialization.XmlArrayItem("FileToKhai", IsNullable = false)]
+        public List<FileToKhai> ToKhais { get; set; }
+    }
+
+    /// <summary>
+    /// Thông tin đăng ký lao động nhận từ phần tong.xml (JSON)
+    /// </summary>
+    public class NoiDungDKLD
+    {
+        public string TenCoQuan { get; set; }
+        public string MaCoQuan { get; set; }
+        public string LoaiDoiTuong { get; set; }
+        public string TenDoiTuong { get; set; }
+        public string MaSoThue { get; set; }
+        public string MaSoBHXH { get; set; }
+        public string DienThoai { get; set; }
+        public string Email { get; set; }
+        public string NguoiLienHe { get; set; }
+        public string DiaChi { get; set; }
+        public string DiaChiLienHe { get; set; }
+        public string DienThoaiLienHe { get; set; }
+        public string NgayLap { get; set; }
+        public string NgayDangKy { get; set; }
+        public string MaIVan { get; set; }
+        public string TenIVan { get; set; }
+        public string PTNhanKetQua { get; set; }
+        public string node_ky { get; set; }
+        public string node_start { get; set; }
+        public string noidung { get; set; }
+    }
+
+    /// <summary>
     /// This type has the same public members as BaoHiemDienTuThongTinHoSoFileToKhai. Since
     /// IsNullable = false is also the default for strings, each member serializes the same way in
     /// both. Only the type name, and so the root element name, differs.

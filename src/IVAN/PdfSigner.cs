@@ -97,40 +97,39 @@ namespace softoken_signing.IVAN
                     signingAppearance.Acro6Layers = false;
 
 
-                    string root = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.System)).ToString();
-                    root += "\\\\Fonts";
+                    string root = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
                     iTextSharp.text.FontFactory.RegisterDirectory(root);
 
                     var font = iTextSharp.text.FontFactory.GetFont("Arial", BaseFont.IDENTITY_H, 8);
-                    font.Color = iTextSharp.text.BaseColor.RED;
+                    font.Color = iTextSharp.text.BaseColor.Red;
                     font.SetStyle(iTextSharp.text.Font.NORMAL);
 
                     signingAppearance.Layer2Font = font;
                     string signerName =
-                        iTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(docSigningCerChain[0]).GetField("CN");
-                    signingAppearance.Layer2Text = "Ký bởi: " + iTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(docSigningCerChain[0]).GetField("CN") + "\nKý ngày: " + signDate.ToString("dd/MM/yyyy HH:mm:ss");
+                        iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(docSigningCerChain[0]).GetField("CN");
+                    signingAppearance.Layer2Text = "Ký bởi: " + iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(docSigningCerChain[0]).GetField("CN") + "\nKý ngày: " + signDate.ToString("dd/MM/yyyy HH:mm:ss");
 
                     signingAppearance.Layer2Font = font;
 
                     signingAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
 
-                    PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                    PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
                     dic.Date = new PdfDate(signingAppearance.SignDate);
-                    dic.Name = iTextSharp.text.pdf.PdfPKCS7.GetSubjectFields(docSigningCerChain[0]).GetField("CN");
+                    dic.Name = iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(docSigningCerChain[0]).GetField("CN");
 
                     signingAppearance.CryptoDictionary = dic;
 
                     Hashtable exc = new Hashtable();
-                    exc[PdfName.CONTENTS] = 30002;
-                    Dictionary<PdfName, int> dic2 = new Dictionary<PdfName, int>();
-                    dic2.Add(PdfName.CONTENTS, 30002);
+                    exc[PdfName.Contents] = 30002;
+                    System.util.INullValueDictionary<PdfName, int> dic2 = new System.util.NullValueDictionary<PdfName, int>();
+                    dic2.Add(PdfName.Contents, 30002);
                     signingAppearance.PreClose(dic2);
 
                     using (HashAlgorithm sha1 = new SHA1CryptoServiceProvider())
                     {
                         int read = 0;
                         byte[] buff = new byte[0x4002];
-                        Stream s = signingAppearance.GetRangeStream();
+                        Stream s = signingAppearance.RangeStream;
                         try
                         {
                             int length = (int)s.Length;
@@ -138,7 +137,7 @@ namespace softoken_signing.IVAN
                             byte[] pkg;
                             try
                             {
-                                pkg = br.ReadBytes(length);
+                                pkg = ReadFully(s);
                             }
                             finally
                             {
@@ -156,7 +155,7 @@ namespace softoken_signing.IVAN
                         System.Array.Copy(pk, 0, paddedSig, 0, pk.Length);
 
                         var dic3 = new PdfDictionary();
-                        dic3.Put(PdfName.CONTENTS,
+                        dic3.Put(PdfName.Contents,
                             new PdfString(paddedSig).SetHexWriting(true));
 
                         signingAppearance.Close(dic3);
@@ -215,7 +214,7 @@ namespace softoken_signing.IVAN
                 }
                 hashValue = tempSigner.GetSignature();
 
-                IList signerList = new System.Collections.ArrayList();
+                IList<SignerInformation> signerList = new List<SignerInformation>();
                 signerList.Add(tempSigner);
                 SignerInformationStore spTemp = new SignerInformationStore(signerList);
                 cmsSignedData = CmsSignedData.ReplaceSigners(cmsSignedData, spTemp);
