@@ -335,25 +335,8 @@ namespace softoken_signing.IVAN
     /// <summary>
     /// Thông tin đăng ký lao động nhận từ phần tong.xml (JSON)
     /// </summary>
-    public class NoiDungDKLD
+    public class NoiDungDKLD : NoiDungDK
     {
-        public string TenCoQuan { get; set; }
-        public string MaCoQuan { get; set; }
-        public string LoaiDoiTuong { get; set; }
-        public string TenDoiTuong { get; set; }
-        public string MaSoThue { get; set; }
-        public string MaSoBHXH { get; set; }
-        public string DienThoai { get; set; }
-        public string Email { get; set; }
-        public string NguoiLienHe { get; set; }
-        public string DiaChi { get; set; }
-        public string DiaChiLienHe { get; set; }
-        public string DienThoaiLienHe { get; set; }
-        public string NgayLap { get; set; }
-        public string NgayDangKy { get; set; }
-        public string MaIVan { get; set; }
-        public string TenIVan { get; set; }
-        public string PTNhanKetQua { get; set; }
         public string node_ky { get; set; }
         public string node_start { get; set; }
         public string noidung { get; set; }
