@@ -49,10 +49,9 @@ namespace System.IO.Packaging
             }
             foreach (var group in relationshipSelectors.GroupBy(r => r.SourceUri))
             {
-                var ids = group.Where(r => r.SelectorType == PackageRelationshipSelectorType.Id).Select(r => r.SelectionCriteria).ToList();
-                var types = group.Where(r => r.SelectorType == PackageRelationshipSelectorType.Type).Select(r => r.SelectionCriteria).ToList();
+                var ids = group.Select(r => r.SelectionCriteria).ToList();
                 PackageRelationshipCollection all = group.Key.OriginalString == "/" ? package.GetRelationships() : package.GetPart(group.Key).GetRelationships();
-                var selected = all.Where(r => ids.Contains(r.Id) || types.Contains(r.RelationshipType)).OrderBy(r => r.Id, StringComparer.Ordinal);
+                var selected = all.Where(r => ids.Contains(r.Id)).OrderBy(r => r.Id, StringComparer.Ordinal);
                 using (var s = new MemoryStream(RelationshipsXml(selected)))
                     manifest.AppendChild(ManifestReference(doc, PackUriHelper.GetRelationshipPartUri(group.Key) + "?ContentType=" + RelsContentType, s, group));
             }
@@ -106,7 +105,7 @@ namespace System.IO.Packaging
                 signedXml.GetXml().WriteTo(writer);
         }
 
-        // Reference của manifest: SHA-1 của nội dung; part quan hệ kèm RelationshipTransform theo SourceId
+        // Reference của manifest: SHA-1 của nội dung; part quan hệ kèm RelationshipTransform theo SourceId (bộ chọn theo Id)
         static XmlElement ManifestReference(XmlDocument doc, string uri, Stream content, IEnumerable<PackageRelationshipSelector> selectors)
         {
             XmlElement reference = doc.CreateElement("Reference", SignedXml.XmlDsigNamespaceUrl);
@@ -118,9 +117,8 @@ namespace System.IO.Packaging
                 transform.SetAttribute("Algorithm", RelationshipTransform);
                 foreach (PackageRelationshipSelector selector in selectors)
                 {
-                    XmlElement sel = (XmlElement)transform.AppendChild(doc.CreateElement("mdssi",
-                        selector.SelectorType == PackageRelationshipSelectorType.Id ? "RelationshipReference" : "RelationshipsGroupReference", OpcSigNs));
-                    sel.SetAttribute(selector.SelectorType == PackageRelationshipSelectorType.Id ? "SourceId" : "SourceType", selector.SelectionCriteria);
+                    ((XmlElement)transform.AppendChild(doc.CreateElement("mdssi", "RelationshipReference", OpcSigNs)))
+                        .SetAttribute("SourceId", selector.SelectionCriteria);
                 }
                 ((XmlElement)transforms.AppendChild(doc.CreateElement("Transform", SignedXml.XmlDsigNamespaceUrl)))
                     .SetAttribute("Algorithm", SignedXml.XmlDsigC14NTransformUrl);
@@ -156,13 +154,10 @@ namespace System.IO.Packaging
         public PackageRelationshipSelector(Uri sourceUri, PackageRelationshipSelectorType selectorType, string selectionCriteria)
         {
             SourceUri = sourceUri;
-            SelectorType = selectorType;
             SelectionCriteria = selectionCriteria;
         }
 
         public Uri SourceUri { get; }
-
-        public PackageRelationshipSelectorType SelectorType { get; }
 
         public string SelectionCriteria { get; }
     }
