@@ -28,7 +28,7 @@ namespace softoken_signing.Tests
         public void Job1_ChoosesACertificateInTheDialog(string key, string result)
         {
             var p = Host.Start("mono", "softoken_signing.exe " + Host.B64(new { type = "CERT", nonce = "1" }), host.ExeDir);
-            host.Run("xdotool", "search --sync --name \"^Danh s\" windowfocus --sync %1 key " + key);
+            host.Run("xdotool", "search --sync --onlyvisible --name \"^Danh s\" windowfocus --sync %1 key " + key);
             var answer = JObject.Parse(p.StandardOutput.ReadToEnd());
             p.WaitForExit();
 
