@@ -15,7 +15,7 @@ namespace softoken_signing.Tests
     /// </summary>
     public class Host : IDisposable
     {
-        public readonly string Root, ExeDir, Temp, Pfx;
+        public readonly string Root, ExeDir, Temp;
         public readonly X509Certificate2 Cert;
         readonly Process stub;
 
@@ -28,7 +28,6 @@ namespace softoken_signing.Tests
             Temp = Path.Combine(Path.GetTempPath(), "softoken_tests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Temp);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "cfg"));
-            Pfx = Path.Combine(Temp, "c.pfx");
             // Mono không đọc được khóa riêng của một số khóa RSA (tham số ngắn hơn độ dài chuẩn): tạo khóa mới đến khi đọc được
             do
             {
@@ -37,7 +36,7 @@ namespace softoken_signing.Tests
                 Run("openssl", "pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
                 Run("certmgr", "-add -c -p pw My c.pfx");
             } while (!StoreHasKey());
-            Cert = new X509Certificate2(Pfx, "pw", X509KeyStorageFlags.Exportable);
+            Cert = new X509Certificate2(Path.Combine(Temp, "c.pfx"), "pw", X509KeyStorageFlags.Exportable);
 
             stub = Start("mono", Path.Combine(Root, "stubs", "IvanStub", "bin", "Debug", "net48", "IvanStub.exe") + " " + Path.Combine(Root, "stubs", "documents"), Temp);
             stub.StandardOutput.ReadLine();

@@ -3,7 +3,7 @@
 //    at the address that softoken_signing.exe.config names; it checks, stores and acknowledges each dossier;
 //  - the document server that RestSharpAPI downloads from: HTTP on loopback, answering a POST with form field
 //    duongDan and a Bearer token with the base64 of that file from the documents folder.
-// Usage: mono IvanStub.exe DOCUMENTS_FOLDER [DOCUMENT_SERVER_PREFIX, default http://localhost:8734/]
+// Usage: mono IvanStub.exe DOCUMENTS_FOLDER (document server at http://localhost:8734/)
 // Received dossiers are saved in ./inbox.
 using System;
 using System.Configuration;
@@ -15,7 +15,6 @@ using System.Security.Cryptography.Xml;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.Text;
-using System.Threading;
 using System.Web;
 using System.Xml;
 using softoken_signing.IVAN;
@@ -61,7 +60,7 @@ namespace IvanStub
         public static void Main(string[] args)
         {
             string documents = Path.GetFullPath(args[0]);
-            string prefix = args.Length > 1 ? args[1] : "http://localhost:8734/";
+            string prefix = "http://localhost:8734/";
 
             // Địa chỉ dịch vụ IVAN lấy từ file cấu hình của softoken_signing.exe
             var config = ConfigurationManager.OpenExeConfiguration(typeof(IServices).Assembly.Location);
