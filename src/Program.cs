@@ -8,6 +8,9 @@ namespace softoken_signing
         [STAThread]
         static void Main()
         {
+            // Không gắn SynchronizationContext của WinForms: lời gọi dịch vụ IVAN chạy trong MainForm_Load
+            // chờ trên chính luồng giao diện, nên phản hồi không được chuyển về luồng đó (treo đến hết timeout)
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             Application.Run(new MainForm());
         }
     }
