@@ -132,7 +132,6 @@ namespace softoken_signing.IVAN
                         Stream s = signingAppearance.RangeStream;
                         try
                         {
-                            int length = (int)s.Length;
                             BinaryReader br = new BinaryReader(s);
                             byte[] pkg;
                             try
