@@ -131,8 +131,10 @@ namespace softoken_signing
                 stdin.Read(lengthData, 0, 4);
                 int length = BitConverter.ToInt32(lengthData, 0);
 
+                byte[] data = new byte[length];
                 for (int i = 0; i < length; i++)
-                    input += ((char)stdin.ReadByte()).ToString();
+                    data[i] = (byte)stdin.ReadByte();
+                input = Encoding.UTF8.GetString(data);
             }
             // Trường hợp message nhận được không có gì thì hủy
             if (string.IsNullOrWhiteSpace(input))
@@ -215,10 +217,10 @@ namespace softoken_signing
         {
             var res_message_head = "{\"api\": 1,\"nonce\": \"";
             var res_message_result_mid = "\",\"result\": \"";
-            var res_message_result_end = "\"}";
+            var res_message_result_end = "}";
 
             string out_data = res_message_head + extensionNonce +
-             res_message_result_mid + result + "\",\"message\": \"" + msgdata + res_message_result_end;
+             res_message_result_mid + result + "\",\"message\": " + JsonConvert.ToString(msgdata) + res_message_result_end;
 
             if (arguments.Length == 2)
             {
@@ -366,6 +368,7 @@ namespace softoken_signing
         /// <param name="certBase64Input"></param>
         private static void getPrivateKey(string certBase64Input)
         {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             try
             {
                 #region Lấy chứng thư số từ base64
@@ -374,7 +377,6 @@ namespace softoken_signing
                 #endregion
                 #region Lấy chứng thư số từ persistan trên máy
                 //Lấy chứng thư số trong danh sách chứng thư số trên máy client
-                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Enumerator enumerator = store.Certificates.GetEnumerator();
                 while (enumerator.MoveNext())
@@ -382,8 +384,9 @@ namespace softoken_signing
                     X509Certificate2 cerIn = enumerator.Current;
                     if (cerIn.GetSerialNumberString().ToUpper() == cer.GetSerialNumberString().ToUpper())
                     {
-                        rsaCryptoService = (RSACryptoServiceProvider)cerIn.PrivateKey;
+                        rsaCryptoService = cerIn.GetRSAPrivateKey();
                         certificate = cerIn;
+                        certSerial = cerIn.SerialNumber;
                         if (rsaCryptoService == null)
                         {
                             throw new Exception("Can not find private key");
@@ -391,12 +394,19 @@ namespace softoken_signing
                         break;
                     }
                 }
-                store.Close();
+                if (certificate == null)
+                {
+                    throw new Exception("Can not find cert");
+                }
                 #endregion
             }
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                store.Close();
             }
         }
 
@@ -475,7 +485,7 @@ namespace softoken_signing
                 OpenStandardMessageStreamOut("\"signature\":" + outputSignature.ToString().Replace("\r\n", string.Empty) + ", " +
                     "\"cert\":\"" + certBase64 + "\", " +
                     "\"serial\": \"" + certSerial + "\", " +
-                    "\"message\": \"" + messagePDFSign + "\"", "ok");
+                    "\"message\": " + JsonConvert.ToString(messagePDFSign), "ok");
             }
             catch (Exception ex)
             {
@@ -551,7 +561,7 @@ namespace softoken_signing
                                     messagePDFSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, dataXmlToKhai.NodeSign, "sigid", "proid", dataXmlToKhai.MaToKhai);
 
                                     // Trả về kết quả ký file xml thất bại
-                                    if (dataOut == string.Empty)
+                                    if (messagePDFSign != string.Empty)
                                     {
                                         ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Ky file xml khong thanh cong", "", "Loi ");
                                         OpenErrorStandardStreamOut("Loi ky file xml", "IC02");
@@ -800,7 +810,6 @@ namespace softoken_signing
             {
                 //Ghi lỗi log
                 ErrorLog.WriteToErrorLog(IvanSign.fileLog, ex.Message, ex.StackTrace, "Loi ");
-                OpenStandardMessageStreamOut("\"message\": \"" + ex.Message + "\"", "false");
                 throw ex;
             }
         }
@@ -819,7 +828,7 @@ namespace softoken_signing
             {
                 string childXmlHash = (string)token;
                 //Ký mã hash
-                string signaturePdfHash = Convert.ToBase64String(rsaCryptoService.SignHash(Convert.FromBase64String(childXmlHash), CryptoConfig.MapNameToOID("SHA1")));
+                string signaturePdfHash = Convert.ToBase64String(rsaCryptoService.SignHash(Convert.FromBase64String(childXmlHash), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
                 outputSignature.Add(signaturePdfHash);
             }
             OpenStandardMessageStreamOut("\"signature\":" + outputSignature.ToString().Replace("\r\n", string.Empty) + ", " +
@@ -1001,13 +1010,12 @@ namespace softoken_signing
                 OpenStandardMessageStreamOut("\"signature\":" + outputSignature.ToString().Replace("\r\n", string.Empty) + ", " +
                 "\"cert\":\"" + certBase64 + "\", " +
                 "\"serial\": \"" + certSerial + "\", " +
-                "\"message\": \"" + message + "\"", "ok");
+                "\"message\": " + JsonConvert.ToString(message), "ok");
             }
             catch (Exception ex)
             {
                 //Ghi lỗi log
                 ErrorLog.WriteToErrorLog(IvanSign.fileLog, ex.Message, ex.StackTrace, "Loi ");
-                OpenStandardMessageStreamOut("\"message\": \"" + ex.Message + "\"", "false");
                 throw ex;
             }
         }
@@ -1022,7 +1030,7 @@ namespace softoken_signing
             try
             {
                 getPrivateKey(certBase64);
-                OpenStandardMessageStreamOut("\"signature\":\"" + Convert.ToBase64String(rsaCryptoService.SignHash(Convert.FromBase64String(hashValue.Trim()), CryptoConfig.MapNameToOID("SHA1"))) + "\", " +
+                OpenStandardMessageStreamOut("\"signature\":\"" + Convert.ToBase64String(rsaCryptoService.SignHash(Convert.FromBase64String(hashValue.Trim()), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1)) + "\", " +
                     "\"cert\":\"" + certBase64 + "\", " +
                     "\"serial\": \"" + certSerial + "\"", "ok");
             }
@@ -1060,7 +1068,7 @@ namespace softoken_signing
         }
 
         static string[] arguments = new string[] { };
-        private static RSACryptoServiceProvider rsaCryptoService = null;
+        private static RSA rsaCryptoService = null;
         private static X509Certificate2 certificate = null;
         private static ServiceReference.ServicesClient client = new ServiceReference.ServicesClient();
     }

@@ -33,6 +33,8 @@ namespace System.IO.Packaging
 
         public string TimeFormat { get; set; }
 
+        public string HashAlgorithm { get; set; } = SignedXml.XmlDsigSHA256Url;
+
         public void Sign(IEnumerable<Uri> parts, X509Certificate certificate, IEnumerable<PackageRelationshipSelector> relationshipSelectors,
             string signatureId, IEnumerable<DataObject> signatureObjects, IEnumerable<Reference> objectReferences)
         {
@@ -75,7 +77,7 @@ namespace System.IO.Packaging
             var signedXml = new SignedXml(doc) { SigningKey = cert.PrivateKey };
             signedXml.Signature.Id = signatureId;
             signedXml.AddObject(packageObject);
-            signedXml.AddReference(new Reference("#" + PackageObjectId) { Type = "http://www.w3.org/2000/09/xmldsig#Object" });
+            signedXml.AddReference(new Reference("#" + PackageObjectId) { Type = "http://www.w3.org/2000/09/xmldsig#Object", DigestMethod = HashAlgorithm });
             foreach (DataObject o in signatureObjects)
                 signedXml.AddObject(o);
             foreach (Reference r in objectReferences)
@@ -105,8 +107,8 @@ namespace System.IO.Packaging
                 signedXml.GetXml().WriteTo(writer);
         }
 
-        // Reference của manifest: SHA-1 của nội dung; part quan hệ kèm RelationshipTransform theo SourceId (bộ chọn theo Id)
-        static XmlElement ManifestReference(XmlDocument doc, string uri, Stream content, IEnumerable<PackageRelationshipSelector> selectors)
+        // Reference của manifest: băm nội dung theo HashAlgorithm; part quan hệ kèm RelationshipTransform theo SourceId (bộ chọn theo Id)
+        XmlElement ManifestReference(XmlDocument doc, string uri, Stream content, IEnumerable<PackageRelationshipSelector> selectors)
         {
             XmlElement reference = doc.CreateElement("Reference", SignedXml.XmlDsigNamespaceUrl);
             reference.SetAttribute("URI", uri);
@@ -124,9 +126,9 @@ namespace System.IO.Packaging
                     .SetAttribute("Algorithm", SignedXml.XmlDsigC14NTransformUrl);
             }
             ((XmlElement)reference.AppendChild(doc.CreateElement("DigestMethod", SignedXml.XmlDsigNamespaceUrl)))
-                .SetAttribute("Algorithm", SignedXml.XmlDsigSHA1Url);
-            using (var sha1 = SHA1.Create())
-                reference.AppendChild(doc.CreateElement("DigestValue", SignedXml.XmlDsigNamespaceUrl)).InnerText = Convert.ToBase64String(sha1.ComputeHash(content));
+                .SetAttribute("Algorithm", HashAlgorithm);
+            using (var hash = (System.Security.Cryptography.HashAlgorithm)CryptoConfig.CreateFromName(HashAlgorithm))
+                reference.AppendChild(doc.CreateElement("DigestValue", SignedXml.XmlDsigNamespaceUrl)).InnerText = Convert.ToBase64String(hash.ComputeHash(content));
             return reference;
         }
 

@@ -19,12 +19,12 @@ namespace softoken_signing.Tests
         static object Doc(string path, string maToKhai) =>
             new { BaseUrl = "http://localhost:8734/", Resource = "api/tai-file", Token = "t0k", DuongDan = path, LoaiFile = Path.GetExtension(path), MaToKhai = maToKhai, TenToKhai = maToKhai, NodeSign = "CKy_Dvi" };
 
-        object Job5(string pdfPath) => new
+        object Job5(string pdfPath, string maToKhai = "TK1TS") => new
         {
             type = "SIGN", nonce = "5", hashtype = "xmlpdf", cert = host.CertBase64,
             hash = new[]
             {
-                ".xml`" + Host.B64(Doc("to-khai.xml", "TK1TS")),
+                ".xml`" + Host.B64(Doc("to-khai.xml", maToKhai)),
                 ".pdf`" + Host.B64(Doc(pdfPath, "CT01")),
                 ".docx`" + Host.B64(Doc("hop-dong.docx", "HD01")),
                 "tong.xml`" + Host.B64(new { ten_to_chuc = "Cong ty A", ma_thu_tuc = "600", so_luong_file = "3", key = "GD005", node_ky = "CKy_Dvi", node_start = "Hoso", username = "u" })
@@ -64,6 +64,8 @@ namespace softoken_signing.Tests
         public void Job5_NamesTheFailingStep()
         {
             Assert.Equal("IC03", (string)host.Sign(Job5("khong-co.pdf")).answer["result"]);
+            // Tờ khai không có nút gốc MaToKhai: không ký được thì không gửi hồ sơ
+            Assert.Equal("IC02", (string)host.Sign(Job5("chung-tu.pdf", "TK2")).answer["result"]);
 
             // Không có gì nghe ở địa chỉ dịch vụ IVAN: bản sao chương trình với cấu hình trỏ tới cổng đóng
             string copy = Path.Combine(host.Temp, "copy");

@@ -40,7 +40,8 @@ namespace softoken_signing.Tests
         public void GenerateXml_And_Deserializer_RoundTripTheDossier()
         {
             var hoso = new Hoso { CKy_Dvi = "" };
-            hoso.NoiDung.ThongTinHoSo = new BaoHiemDienTuThongTinHoSo { MaThuTuc = "600" };
+            hoso.NoiDung.ThongTinHoSo.MaThuTuc = "600";
+            hoso.NoiDung.ThongTinDonVi.TenDoiTuong = "Cong ty A";
             hoso.NoiDung.ThongTinHoSo.ToKhais.Add(new BaoHiemDienTuThongTinHoSoFileToKhai { MaToKhai = "TK1TS" });
             string xml = CompressFile.GenerateXML(hoso);
 
@@ -49,6 +50,7 @@ namespace softoken_signing.Tests
             var back = CompressFile.Deserializer<Hoso>(xml);
             Assert.Equal("600", back.NoiDung.ThongTinHoSo.MaThuTuc);
             Assert.Equal("TK1TS", back.NoiDung.ThongTinHoSo.ToKhais.Single().MaToKhai);
+            Assert.Equal("Cong ty A", back.NoiDung.ThongTinDonVi.TenDoiTuong);
             Assert.Null(CompressFile.Deserializer<Hoso>("<Hoso>"));
         }
 
@@ -75,7 +77,10 @@ namespace softoken_signing.Tests
 
             var fields = new iTextSharp.text.pdf.PdfReader(signed).AcroFields;
             string name = fields.GetSignatureNames().Cast<string>().Single();
-            Assert.True(fields.VerifySignature(name).Verify());
+            Assert.Equal("/adbe.pkcs7.detached", fields.GetSignatureDictionary(name).Get(iTextSharp.text.pdf.PdfName.Subfilter).ToString());
+            var pkcs7 = fields.VerifySignature(name);
+            Assert.Equal("SHA256", pkcs7.GetHashAlgorithm());
+            Assert.True(pkcs7.Verify());
         }
 
         [Fact]
@@ -108,7 +113,9 @@ namespace softoken_signing.Tests
                 var ns = new XmlNamespaceManager(doc.NameTable);
                 ns.AddNamespace("d", SignedXml.XmlDsigNamespaceUrl);
                 string digest = doc.SelectSingleNode("//d:Manifest/d:Reference[starts-with(@URI,'/word/document.xml?')]/d:DigestValue", ns).InnerText;
-                Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(body)), digest);
+                Assert.Equal(Convert.ToBase64String(SHA256.Create().ComputeHash(body)), digest);
+                ns.AddNamespace("o", "http://schemas.microsoft.com/office/2006/digsig");
+                Assert.Equal(SignedXml.XmlDsigSHA256Url, doc.SelectSingleNode("//o:ManifestHashAlgorithm", ns).InnerText);
             }
         }
     }

@@ -23,9 +23,9 @@ namespace softoken_signing.IVAN
     {
         public NoiDung()
         {
-            this.thongTinHoSoField = new BaoHiemDienTuThongTinHoSo();
-            this.thongTinDonViField = new BaoHiemDienTuThongTinDonVi();
-            this.thongTinIVANField = new BaoHiemDienTuThongTinIVAN();
+            this.ThongTinHoSo = new BaoHiemDienTuThongTinHoSo();
+            this.ThongTinDonVi = new BaoHiemDienTuThongTinDonVi();
+            this.ThongTinIVAN = new BaoHiemDienTuThongTinIVAN();
         }
 
         private BaoHiemDienTuThongTinIVAN thongTinIVANField;

@@ -42,7 +42,7 @@ namespace softoken_signing.IVAN
             try
             {
                 xmlSigned = document.OuterXml;
-                RSACryptoServiceProvider Key = (RSACryptoServiceProvider)cert.PrivateKey;
+                RSA Key = cert.GetRSAPrivateKey();
                 document.PreserveWhitespace = true;
 
                 XmlNode currentNode = GetXmlNode(document, "", (nodeStart + "/" + nodeKy));
@@ -180,8 +180,9 @@ namespace softoken_signing.IVAN
                 string xml = CompressFile.GenerateXML(object_hoso);
                 return Encoding.UTF8.GetBytes(xml);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi ");
                 return null;
             }
         }
@@ -265,8 +266,9 @@ namespace softoken_signing.IVAN
                 xml = xml.Replace("HosoDKLD", "Hoso");
                 return Encoding.UTF8.GetBytes(xml);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi ");
                 return null;
             }
         }

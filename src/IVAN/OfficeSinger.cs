@@ -13,7 +13,7 @@ namespace softoken_signing.IVAN
     public class OfficeSinger
     {
         #region Member variables
-        private const string ManifestHashAlgorithm = "http://www.w3.org/2000/09/xmldsig#sha1";
+        private const string ManifestHashAlgorithm = "http://www.w3.org/2001/04/xmlenc#sha256";
         private const string OfficeObjectID = "idOfficeObject";
         private static System.Drawing.Rectangle rectParent;
         private const string RT_OfficeDocument =
@@ -100,6 +100,7 @@ namespace softoken_signing.IVAN
             finally
             {
                 timerCounter.Enabled = false;
+                timerCounter.Dispose();
                 sysTime.AddMilliseconds(count);
 
                 st.Year = (ushort)sysTime.Year;
@@ -139,6 +140,7 @@ namespace softoken_signing.IVAN
 
             string packageSignatureID = SignatureID;
             string manifestHashAlgorithm = ManifestHashAlgorithm;
+            Psm.HashAlgorithm = manifestHashAlgorithm;
             DataObject officeObject = CreateOfficeObject(packageSignatureID, manifestHashAlgorithm);
             Reference officeObjectReference = new Reference("#idOfficeObject");
 

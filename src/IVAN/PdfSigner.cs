@@ -113,7 +113,7 @@ namespace softoken_signing.IVAN
 
                     signingAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
 
-                    PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
+                    PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Detached);
                     dic.Date = new PdfDate(signingAppearance.SignDate);
                     dic.Name = iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(docSigningCerChain[0]).GetField("CN");
 
@@ -125,56 +125,55 @@ namespace softoken_signing.IVAN
                     dic2.Add(PdfName.Contents, 30002);
                     signingAppearance.PreClose(dic2);
 
-                    using (HashAlgorithm sha1 = new SHA1CryptoServiceProvider())
+                    int read = 0;
+                    byte[] pkg;
+                    Stream s = signingAppearance.RangeStream;
+                    try
                     {
-                        int read = 0;
-                        byte[] buff = new byte[0x4002];
-                        Stream s = signingAppearance.RangeStream;
+                        BinaryReader br = new BinaryReader(s);
                         try
                         {
-                            BinaryReader br = new BinaryReader(s);
-                            byte[] pkg;
-                            try
-                            {
-                                pkg = ReadFully(s);
-                            }
-                            finally
-                            {
-                                if (br != null) ((IDisposable)br).Dispose();
-                            }
-                            sha1.TransformBlock(pkg, 0, pkg.Length, pkg, 0);
+                            pkg = ReadFully(s);
                         }
                         finally
                         {
-                            if (s != null) ((IDisposable)s).Dispose();
+                            if (br != null) ((IDisposable)br).Dispose();
                         }
-                        sha1.TransformFinalBlock(buff, 0, 0);
-                        byte[] pk = SignPass(sha1.Hash, cer, false);
-                        var paddedSig = new byte[15000];
-                        System.Array.Copy(pk, 0, paddedSig, 0, pk.Length);
-
-                        var dic3 = new PdfDictionary();
-                        dic3.Put(PdfName.Contents,
-                            new PdfString(paddedSig).SetHexWriting(true));
-
-                        signingAppearance.Close(dic3);
-
-                        using (System.IO.FileStream fs = new System.IO.FileStream(file, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
-                        {
-                            var matrixByte = ReadFully(fs);
-                            fs.Close();
-                            File.Delete(file);
-                            Output = matrixByte;
-
-                        }
-                        return true;
                     }
+                    finally
+                    {
+                        if (s != null) ((IDisposable)s).Dispose();
+                    }
+                    byte[] pk = SignPass(pkg, cer, true);
+                    var paddedSig = new byte[15000];
+                    System.Array.Copy(pk, 0, paddedSig, 0, pk.Length);
+
+                    var dic3 = new PdfDictionary();
+                    dic3.Put(PdfName.Contents,
+                        new PdfString(paddedSig).SetHexWriting(true));
+
+                    signingAppearance.Close(dic3);
+
+                    using (System.IO.FileStream fs = new System.IO.FileStream(file, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
+                    {
+                        var matrixByte = ReadFully(fs);
+                        fs.Close();
+                        File.Delete(file);
+                        Output = matrixByte;
+
+                    }
+                    return true;
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi ");
                 return false;
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 
@@ -198,6 +197,7 @@ namespace softoken_signing.IVAN
                 // Create the object used to sign the SignedCms message.
                 signer = new CmsSigner(X509Cert2);
                 signer.IncludeOption = X509IncludeOption.EndCertOnly;
+                signer.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
 
                 KyGiaLap = true;
                 signedCms.ComputeSignature(signer, false);
