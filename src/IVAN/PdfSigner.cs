@@ -197,7 +197,7 @@ namespace softoken_signing.IVAN
                 // Create the object used to sign the SignedCms message.
                 signer = new CmsSigner(X509Cert2);
                 signer.IncludeOption = X509IncludeOption.EndCertOnly;
-                signer.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
+                signer.DigestAlgorithm = new Oid(CryptoConfig.MapNameToOID("SHA256"));
 
                 KyGiaLap = true;
                 signedCms.ComputeSignature(signer, false);
