@@ -180,7 +180,7 @@ namespace softoken_signing
                         signWithJArray(obj["hash"].Value<JArray>());
                     //Nếu dữ liệu đầu vào là một chuỗi
                     else if (obj["hash"].Type == JTokenType.String)
-                        signXMLData((string)obj["hash"].Value<string>());
+                        signXMLData(obj["hash"].Value<string>());
                 }
 
                 // Ký bọc file xml và file khác
@@ -467,7 +467,6 @@ namespace softoken_signing
                     #region Phần ký file xml
                     string[] arrOutput = childXmlHash.Split('`');
                     //Ký file xml trước             
-                    string outSign = string.Empty;
                     XmlDocument doc = new XmlDocument
                     {
                         PreserveWhitespace = false
@@ -538,9 +537,7 @@ namespace softoken_signing
                         case ".xml": //Nếu là file XML tờ khai điện tử
                             try
                             {
-                                string outSign = string.Empty;
                                 //lấy dữ liệu từ base64
-                                dataXmlToKhai = new XmlToKhai();
                                 dataXmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrHash[1])));
                                 //Gọi api tải Xml tờ khai điện tử
                                 string jsonDataString = RestSharpAPI.CallAPIUsingRestSharp(dataXmlToKhai.BaseUrl,
@@ -607,7 +604,6 @@ namespace softoken_signing
                                 byte[] fileContent = null;
 
                                 //lấy dữ liệu từ base64
-                                dataChungTuDinhKem = new ChungTuDinhKem();
                                 dataChungTuDinhKem = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrHash[1])));
 
                                 //Gọi api tải chứng từ đính kèm
@@ -678,7 +674,6 @@ namespace softoken_signing
                                 string outputPdfPath = dir_path + string.Format("{0}_{1}_{2}_Sign{3}", "AttachFile", time, Guid.NewGuid().ToString(), arrHash[0]);
 
                                 //lấy dữ liệu từ base64
-                                dataChungTuDinhKem = new ChungTuDinhKem();
                                 dataChungTuDinhKem = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrHash[1])));
 
                                 //Gọi api tải chứng từ đính kèm
@@ -868,7 +863,6 @@ namespace softoken_signing
                 List<FileToKhai> _Xml_PDF = new List<FileToKhai>();
                 //Khai báo biên để chứa file tờ khai xml để ký
                 NoiDungDKLD noiDungDKLD = new NoiDungDKLD();
-                FileToKhai fileFinal = new FileToKhai();
 
                 ChungTuDinhKem dataChungTuDinhKem;
 
@@ -882,9 +876,7 @@ namespace softoken_signing
                     {
                         #region Phần ký file xml
                         //Ký file xml trước
-                        string outSign = string.Empty;
                         //lấy dữ liệu từ base64
-                        dataXmlToKhai = new XmlToKhai();
                         dataXmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrHash[1])));
                         XmlDocument doc = new XmlDocument() { PreserveWhitespace = false };
                         doc.LoadXml(Encoding.UTF8.GetString(CompressFile.Decompressbyte(
@@ -917,7 +909,6 @@ namespace softoken_signing
                         byte[] fileContent = null;
 
                         //lấy dữ liệu từ base64
-                        dataChungTuDinhKem = new ChungTuDinhKem();
                         dataChungTuDinhKem = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrHash[1])));
                         
                         //Gọi api tải file

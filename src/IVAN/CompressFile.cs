@@ -94,14 +94,14 @@ namespace softoken_signing.IVAN
                 XmlSerializer ser = new XmlSerializer(typeof(T));
                 using (StringReader reader = new StringReader(inputString))
                 {
-                    T kq = (T)((object)ser.Deserialize(reader));
-                    result = (T)((object)Convert.ChangeType(kq, typeof(T)));
+                    T kq = (T)ser.Deserialize(reader);
+                    result = (T)Convert.ChangeType(kq, typeof(T));
                 }
             }
             catch (Exception)
             {
                 // On any failure, including malformed XML, a reference-type T comes back as null.
-                result = (T)((object)Convert.ChangeType(null, typeof(T)));
+                result = (T)Convert.ChangeType(null, typeof(T));
             }
             return result;
         }
@@ -146,8 +146,6 @@ namespace softoken_signing.IVAN
         /// </summary>
         public static string GenerateXML(object o)
         {
-            StringWriter stringWriter = new StringWriter();
-            XmlTextWriter xmlTextWriter = null;
             string xmlDoc = "";
             try
             {
@@ -161,14 +159,6 @@ namespace softoken_signing.IVAN
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-            }
-            finally
-            {
-                stringWriter.Close();
-                if (xmlTextWriter != null)
-                {
-                    xmlTextWriter.Close();
-                }
             }
             return xmlDoc;
         }

@@ -67,7 +67,7 @@ namespace softoken_signing.IVAN
             bool result;
             var st = new SystemTime();
 
-            DateTime dateTime = signDate; ;
+            DateTime dateTime = signDate;
             st.Year = (ushort)dateTime.Year;
             st.Month = (ushort)dateTime.Month;
             st.DayOfWeek = (ushort)dateTime.DayOfWeek;
@@ -77,7 +77,6 @@ namespace softoken_signing.IVAN
             st.Second = (ushort)dateTime.Second;
             st.Millisecond = (ushort)dateTime.Millisecond;
 
-            bool KyGiaLap = true;
             DateTime sysTime = signDate;
 
             try
@@ -142,7 +141,7 @@ namespace softoken_signing.IVAN
             string manifestHashAlgorithm = ManifestHashAlgorithm;
             Psm.HashAlgorithm = manifestHashAlgorithm;
             DataObject officeObject = CreateOfficeObject(packageSignatureID, manifestHashAlgorithm);
-            Reference officeObjectReference = new Reference("#idOfficeObject");
+            Reference officeObjectReference = new Reference("#" + OfficeObjectID);
 
             Psm.Sign(partsToSign, cert, relationshipsToSign, SignatureID, new DataObject[] { officeObject }, new Reference[] { officeObjectReference });
             package.Close();

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -62,7 +61,6 @@ namespace softoken_signing.IVAN
                     }
 
                     var reader = new iTextSharp.text.pdf.PdfReader(data);
-                    var acroFields = reader.AcroFields;
                     PdfStamper stamper;
 
                     try
@@ -71,7 +69,7 @@ namespace softoken_signing.IVAN
                     }
                     catch (Exception)
                     {
-                        return false; ;
+                        return false;
                     }
 
                     PdfSignatureAppearance signingAppearance = stamper.SignatureAppearance;
@@ -89,8 +87,6 @@ namespace softoken_signing.IVAN
                         , reader.NumberOfPages
                         , null);
 
-                    bool ChayGioMayAo = true;
-
                     signingAppearance.SignDate = signDate;
 
                     signingAppearance.SetCrypto(null, docSigningCerChain, null, null);
@@ -105,8 +101,6 @@ namespace softoken_signing.IVAN
                     font.SetStyle(iTextSharp.text.Font.NORMAL);
 
                     signingAppearance.Layer2Font = font;
-                    string signerName =
-                        iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(docSigningCerChain[0]).GetField("CN");
                     signingAppearance.Layer2Text = "Ký bởi: " + iTextSharp.text.pdf.PdfPkcs7.GetSubjectFields(docSigningCerChain[0]).GetField("CN") + "\nKý ngày: " + signDate.ToString("dd/MM/yyyy HH:mm:ss");
 
                     signingAppearance.Layer2Font = font;
@@ -119,30 +113,14 @@ namespace softoken_signing.IVAN
 
                     signingAppearance.CryptoDictionary = dic;
 
-                    Hashtable exc = new Hashtable();
-                    exc[PdfName.Contents] = 30002;
                     System.util.INullValueDictionary<PdfName, int> dic2 = new System.util.NullValueDictionary<PdfName, int>();
                     dic2.Add(PdfName.Contents, 30002);
                     signingAppearance.PreClose(dic2);
 
-                    int read = 0;
                     byte[] pkg;
-                    Stream s = signingAppearance.RangeStream;
-                    try
+                    using (Stream s = signingAppearance.RangeStream)
                     {
-                        BinaryReader br = new BinaryReader(s);
-                        try
-                        {
-                            pkg = ReadFully(s);
-                        }
-                        finally
-                        {
-                            if (br != null) ((IDisposable)br).Dispose();
-                        }
-                    }
-                    finally
-                    {
-                        if (s != null) ((IDisposable)s).Dispose();
+                        pkg = ReadFully(s);
                     }
                     byte[] pk = SignPass(pkg, cer, true);
                     var paddedSig = new byte[15000];
@@ -188,30 +166,25 @@ namespace softoken_signing.IVAN
         {
             // Place message to be signed in a SignedCms message.
 
-            byte[] hashValue = null;
             ContentInfo contentInfo = new ContentInfo(msg);
             SignedCms signedCms = new SignedCms(contentInfo, detached);
             try
             {
-                bool KyGiaLap = true;
                 // Create the object used to sign the SignedCms message.
                 signer = new CmsSigner(X509Cert2);
                 signer.IncludeOption = X509IncludeOption.EndCertOnly;
                 signer.DigestAlgorithm = new Oid(CryptoConfig.MapNameToOID("SHA256"));
 
-                KyGiaLap = true;
                 signedCms.ComputeSignature(signer, false);
 
                 CmsSignedData cmsSignedData = new CmsSignedData(signedCms.Encode());
                 SignerInformationStore signatures = cmsSignedData.GetSignerInfos();
-                hashValue = null;
 
                 SignerInformation tempSigner = null;
                 foreach (SignerInformation tmp in signatures.GetSigners())
                 {
                     tempSigner = tmp;
                 }
-                hashValue = tempSigner.GetSignature();
 
                 IList<SignerInformation> signerList = new List<SignerInformation>();
                 signerList.Add(tempSigner);

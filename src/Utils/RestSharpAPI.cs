@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
-using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 
 namespace softoken_signing.Utils
@@ -34,14 +33,8 @@ namespace softoken_signing.Utils
                 request.AddParameter("duongDan", path);
                 if (uri.Contains("https"))
                 {
-                    SslProtocols _Tls12 = SslProtocols.Tls12;
-                    SslProtocols _Tls11 = SslProtocols.Tls11;
-                    // These casts work because SslProtocols and SecurityProtocolType share the
-                    // numeric values for TLS 1.1 and 1.2. The setting is process-wide and changes
-                    // only when uri contains "https" anywhere in it.
-                    SecurityProtocolType Tls12 = (SecurityProtocolType)_Tls12;
-                    SecurityProtocolType Tls11 = (SecurityProtocolType)_Tls11;
-                    ServicePointManager.SecurityProtocol = Tls12 | Tls11;
+                    // The setting is process-wide and changes only when uri contains "https" anywhere in it.
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
                 }
                 var response = client.Execute<object>(request);
                 // A non-OK status and an exception both give an empty string, so callers cannot
