@@ -28,16 +28,6 @@ namespace softoken_signing.IVAN
             this.ThongTinIVAN = new BaoHiemDienTuThongTinIVAN();
         }
 
-        private BaoHiemDienTuThongTinIVAN thongTinIVANField;
-
-        private BaoHiemDienTuThongTinDonVi thongTinDonViField;
-
-        private BaoHiemDienTuThongTinHoSo thongTinHoSoField;
-
-        private object cKyDTuField;
-
-        private string idField;
-
         public BaoHiemDienTuThongTinIVAN ThongTinIVAN { get; set; }
 
         public BaoHiemDienTuThongTinDonVi ThongTinDonVi { get; set; }
@@ -49,10 +39,6 @@ namespace softoken_signing.IVAN
 
     public class BaoHiemDienTuThongTinIVAN
     {
-        private string maIVANField;
-
-        private string tenIVANField;
-
         /// <summary>
         /// IsNullable = true makes a null MaIVAN appear as an empty element marked xsi:nil="true".
         /// TenIVAN, like the other IsNullable = false strings, is simply left out when null.
@@ -66,20 +52,6 @@ namespace softoken_signing.IVAN
 
     public class BaoHiemDienTuThongTinDonVi
     {
-        private string tenDoiTuongField;
-
-        private string masoBHXHField;
-
-        private string loaiDoiTuongField;
-
-        private string maSoThueField;
-
-        private object nguoiKyField;
-
-        private string dienThoaiField;
-
-        private string coQuanQuanLyField;
-
         [System.Xml.Serialization.XmlElementAttribute(IsNullable = false)]
         public string TenDoiTuong { get; set; }
 
@@ -160,18 +132,6 @@ namespace softoken_signing.IVAN
 
     public class BaoHiemDienTuThongTinHoSoFileToKhai
     {
-        private string maToKhaiField;
-
-        private string moTaToKhaiField;
-
-        private string tenFileField;
-
-        private string loaiFileField;
-
-        private string doDaiFileField;
-
-        private string noiDungFileField;
-
         [System.Xml.Serialization.XmlElementAttribute(IsNullable = false)]
         public string MaToKhai { get; set; }
 

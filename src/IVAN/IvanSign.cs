@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
@@ -14,7 +13,6 @@ namespace softoken_signing.IVAN
     {
         #region Member Variable
 
-        private static CmsSigner signer;
         public static string fileLog = "jalmeBex_ErrorLog.txt";
         public static string SPLIT_CONTENT_MESSAGE_CHAR = "`";
         public static string NEWLINE_SPLIT_CHAR = "^";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Packaging;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -15,13 +14,10 @@ namespace softoken_signing.IVAN
         #region Member variables
         private const string ManifestHashAlgorithm = "http://www.w3.org/2001/04/xmlenc#sha256";
         private const string OfficeObjectID = "idOfficeObject";
-        private static System.Drawing.Rectangle rectParent;
         private const string RT_OfficeDocument =
             "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
         private const string SignatureID = "idPackageSignature";
-        private static CmsSigner signer;
 
-        private static System.Windows.Forms.Timer timer;
         public static int count;
         public static DateTime currentDateTime;
         /// <summary>
