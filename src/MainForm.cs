@@ -459,32 +459,32 @@ namespace softoken_signing
                 getPrivateKey(certBase64);
 
                 JArray outputSignature = new JArray();
-                string messagePDFSign = "";
+                string messageXmlSign = "";
                 //Xử lý mảng dữ liệu đầu vào
                 foreach (var token in hashValue.Children())
                 {
                     string childXmlHash = (string)token;
                     #region Phần ký file xml
-                    string[] arrOutput = childXmlHash.Split('`');
+                    string[] arrHash = childXmlHash.Split('`');
                     //Ký file xml trước             
                     XmlDocument doc = new XmlDocument
                     {
                         PreserveWhitespace = false
                     };
-                    doc.LoadXml(Encoding.UTF8.GetString(CompressFile.Decompressbyte(Convert.FromBase64String(arrOutput[0]))));
+                    doc.LoadXml(Encoding.UTF8.GetString(CompressFile.Decompressbyte(Convert.FromBase64String(arrHash[0]))));
                     doc.PreserveWhitespace = true;
                     string dataOut = string.Empty;
-                    messagePDFSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, arrOutput[2], "sigid", "proid", arrOutput[1]);
+                    messageXmlSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, arrHash[2], "sigid", "proid", arrHash[1]);
 
-                    string xmlSin = Convert.ToBase64String(CompressFile.Compressbyte(Encoding.UTF8.GetBytes(dataOut)));
+                    string xmlSign = Convert.ToBase64String(CompressFile.Compressbyte(Encoding.UTF8.GetBytes(dataOut)));
 
-                    outputSignature.Add(xmlSin);
+                    outputSignature.Add(xmlSign);
                     #endregion
                 }
                 OpenStandardMessageStreamOut("\"signature\":" + outputSignature.ToString().Replace("\r\n", string.Empty) + ", " +
                     "\"cert\":\"" + certBase64 + "\", " +
                     "\"serial\": \"" + certSerial + "\", " +
-                    "\"message\": " + JsonConvert.ToString(messagePDFSign), "ok");
+                    "\"message\": " + JsonConvert.ToString(messageXmlSign), "ok");
             }
             catch (Exception ex)
             {
@@ -504,7 +504,7 @@ namespace softoken_signing
                 getPrivateKey(certBase64);
 
                 JArray outputSignature = new JArray();
-                string messagePDFSign = "";
+                string messageXmlSign = "";
 
                 #region lưu path file
                 string time = DateTime.Now.ToString("HHmmss");
@@ -555,10 +555,10 @@ namespace softoken_signing
 
                                     string dataOut = string.Empty;
                                     //Gọi hàm ký file XML tờ khai
-                                    messagePDFSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, dataXmlToKhai.NodeSign, "sigid", "proid", dataXmlToKhai.MaToKhai);
+                                    messageXmlSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, dataXmlToKhai.NodeSign, "sigid", "proid", dataXmlToKhai.MaToKhai);
 
                                     // Trả về kết quả ký file xml thất bại
-                                    if (messagePDFSign != string.Empty)
+                                    if (messageXmlSign != string.Empty)
                                     {
                                         ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Ky file xml khong thanh cong", "", "Loi ");
                                         OpenErrorStandardStreamOut("Loi ky file xml", "IC02");
@@ -671,7 +671,7 @@ namespace softoken_signing
                             try
                             {
                                 //Tạo file chứng từ đính kèm -- sau khi tải xong sẻ ký file này sau đó mới tạo nội dung hồ sơ từ file này!
-                                string outputPdfPath = dir_path + string.Format("{0}_{1}_{2}_Sign{3}", "AttachFile", time, Guid.NewGuid().ToString(), arrHash[0]);
+                                string outputOfficePath = dir_path + string.Format("{0}_{1}_{2}_Sign{3}", "AttachFile", time, Guid.NewGuid().ToString(), arrHash[0]);
 
                                 //lấy dữ liệu từ base64
                                 dataChungTuDinhKem = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrHash[1])));
@@ -684,14 +684,14 @@ namespace softoken_signing
                                 if (!string.IsNullOrEmpty(jsonDataString))
                                 {
                                     //ghi nội dung
-                                    File.WriteAllBytes(outputPdfPath, Convert.FromBase64String(jsonDataString));
+                                    File.WriteAllBytes(outputOfficePath, Convert.FromBase64String(jsonDataString));
 
-                                    bool result = OfficeSinger.SignOfficeDocument(outputPdfPath, certificate, DateTime.Now);
+                                    bool result = OfficeSinger.SignOfficeDocument(outputOfficePath, certificate, DateTime.Now);
                                     if (result)
                                     {
-                                        if (File.Exists(outputPdfPath))
+                                        if (File.Exists(outputOfficePath))
                                         {
-                                            byte[] bOffice = File.ReadAllBytes(outputPdfPath);
+                                            byte[] bOffice = File.ReadAllBytes(outputOfficePath);
                                             string office_base64 = Convert.ToBase64String(bOffice);
 
                                             // Tạo nội dung hồ sơ
@@ -699,7 +699,7 @@ namespace softoken_signing
                                             modelTmp.LoaiFile = dataChungTuDinhKem.LoaiFile;
                                             modelTmp.MaToKhai = dataChungTuDinhKem.MaToKhai;
                                             modelTmp.MoTaToKhai = dataChungTuDinhKem.TenToKhai;
-                                            modelTmp.TenFile = Path.GetFileName(outputPdfPath);
+                                            modelTmp.TenFile = Path.GetFileName(outputOfficePath);
                                             modelTmp.DoDaiFile = bOffice.Length.ToString();
                                             modelTmp.NoiDungFile = office_base64;
 
@@ -720,10 +720,10 @@ namespace softoken_signing
                                     return;
                                 }
                             }
-                            catch (Exception exPdf)
+                            catch (Exception exOffice)
                             {
                                 //Ghi lỗi log
-                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exPdf.Message, exPdf.StackTrace, "Loi ");
+                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exOffice.Message, exOffice.StackTrace, "Loi ");
                                 OpenErrorStandardStreamOut("Loi ky file office", "IC06");
                                 return;
                             }
@@ -755,7 +755,7 @@ namespace softoken_signing
                         doc_TmpXml.PreserveWhitespace = true;
 
                         string dataOut = string.Empty;
-                        messagePDFSign = IvanSign.Sign_Enveloped_BH(doc_TmpXml, ref dataOut, certificate, thongTinToChuc.node_ky, "sigid", "proid", thongTinToChuc.node_start);
+                        messageXmlSign = IvanSign.Sign_Enveloped_BH(doc_TmpXml, ref dataOut, certificate, thongTinToChuc.node_ky, "sigid", "proid", thongTinToChuc.node_start);
 
                         // Lưu dữ liệu kê khai XML qua hay chưa
                         File.WriteAllText(saveXmlPath, dataOut);
@@ -842,7 +842,7 @@ namespace softoken_signing
                 getPrivateKey(certBase64);
                 JArray outputSignature = new JArray();
 
-                string messagePDFSign = "";
+                string messageXmlSign = "";
                 string message = "";
 
 
@@ -884,7 +884,7 @@ namespace softoken_signing
                         doc.PreserveWhitespace = true;
 
                         string dataOut = string.Empty;
-                        messagePDFSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, dataXmlToKhai.NodeSign, "sigid", "proid", dataXmlToKhai.MaToKhai);
+                        messageXmlSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, dataXmlToKhai.NodeSign, "sigid", "proid", dataXmlToKhai.MaToKhai);
 
 
                         string xml_base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(dataOut));
@@ -968,7 +968,7 @@ namespace softoken_signing
                     doc.PreserveWhitespace = true;
                     string dataOut = string.Empty;
 
-                    messagePDFSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, noiDungDKLD.node_ky, "sigid", "proid", noiDungDKLD.node_start);
+                    messageXmlSign = IvanSign.Sign_Enveloped_BH(doc, ref dataOut, certificate, noiDungDKLD.node_ky, "sigid", "proid", noiDungDKLD.node_start);
 
                     // Lưu dữ liệu kê khai xml qua hay chưa
                     File.WriteAllText(saveXmlPath, dataOut);

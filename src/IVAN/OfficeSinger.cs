@@ -25,7 +25,7 @@ namespace softoken_signing.IVAN
         /// </summary>
         public static string fileLog = "vBHXH_ErrorLog.txt";
         public static bool KyGiaLap = false;
-        public static string Tittle = "Danh sách chứng thư số";
+        public static string Title = "Danh sách chứng thư số";
         private static System.Windows.Forms.Timer timerCounter;
 
         #endregion
