@@ -9,7 +9,7 @@ using Xunit;
 
 namespace softoken_signing.Tests
 {
-    /// <summary>Job 5 và 6: tải tài liệu từ máy chủ tài liệu, ký, đóng hồ sơ và gửi dịch vụ IVAN (bản thay thế trong stubs/).</summary>
+    /// <summary>Ký và gửi hồ sơ, đăng ký lần đầu: tải tài liệu từ máy chủ tài liệu, ký, đóng hồ sơ và gửi dịch vụ IVAN (bản thay thế trong stubs/).</summary>
     [Collection("host")]
     public class DossierTests
     {
@@ -19,7 +19,7 @@ namespace softoken_signing.Tests
         static object Doc(string path, string maToKhai) =>
             new { BaseUrl = "http://localhost:8734/", Resource = "api/tai-file", Token = "t0k", DuongDan = path, LoaiFile = Path.GetExtension(path), MaToKhai = maToKhai, TenToKhai = maToKhai, NodeSign = "CKy_Dvi" };
 
-        object Job5(string pdfPath, string maToKhai = "TK1TS") => new
+        object DossierMessage(string pdfPath, string maToKhai = "TK1TS") => new
         {
             type = "SIGN", nonce = "5", hashtype = "xmlpdf", cert = host.CertBase64,
             hash = new[]
@@ -47,9 +47,9 @@ namespace softoken_signing.Tests
         }
 
         [Fact]
-        public void Job5_SignsWrapsAndSendsTheDossier()
+        public void SignsWrapsAndSendsTheDossier()
         {
-            var (answer, _) = host.Sign(Job5("chung-tu.pdf"));
+            var (answer, _) = host.Sign(DossierMessage("chung-tu.pdf"));
 
             Assert.Equal("ok", (string)answer["result"]);
             Assert.StartsWith("IC200 GD005: da nhan 3 FileToKhai", (string)answer["signature"][0]);
@@ -61,11 +61,11 @@ namespace softoken_signing.Tests
         }
 
         [Fact]
-        public void Job5_NamesTheFailingStep()
+        public void NamesTheFailingStep()
         {
-            Assert.Equal("IC03", (string)host.Sign(Job5("khong-co.pdf")).answer["result"]);
+            Assert.Equal("IC03", (string)host.Sign(DossierMessage("khong-co.pdf")).answer["result"]);
             // Tờ khai không có nút gốc MaToKhai: không ký được thì không gửi hồ sơ
-            Assert.Equal("IC02", (string)host.Sign(Job5("chung-tu.pdf", "TK2")).answer["result"]);
+            Assert.Equal("IC02", (string)host.Sign(DossierMessage("chung-tu.pdf", "TK2")).answer["result"]);
 
             // Không có gì nghe ở địa chỉ dịch vụ IVAN: bản sao chương trình với cấu hình trỏ tới cổng đóng
             string copy = Path.Combine(host.Temp, "copy");
@@ -74,11 +74,11 @@ namespace softoken_signing.Tests
                 File.Copy(f, Path.Combine(copy, Path.GetFileName(f)), true);
             string config = Path.Combine(copy, "softoken_signing.exe.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("localhost:8733", "localhost:9"));
-            Assert.Equal("IC10", (string)host.Sign(Job5("chung-tu.pdf"), copy).answer["result"]);
+            Assert.Equal("IC10", (string)host.Sign(DossierMessage("chung-tu.pdf"), copy).answer["result"]);
         }
 
         [Fact]
-        public void Job6_SignsAndSendsTheFirstRegistration()
+        public void SignsAndSendsTheFirstRegistration()
         {
             string xml = File.ReadAllText(Path.Combine(host.Root, "stubs", "documents", "to-khai.xml"));
             var toKhai = new { DataFile = Convert.ToBase64String(CompressFile.Compressbyte(Encoding.UTF8.GetBytes(xml))), LoaiFile = "xml", MaToKhai = "TK1TS", TenToKhai = "To khai", NodeSign = "CKy_Dvi" };

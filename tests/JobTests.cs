@@ -25,7 +25,7 @@ namespace softoken_signing.Tests
         [Theory]
         [InlineData("Return", "ok")]
         [InlineData("Escape", "user_cancelled")]
-        public void Job1_ChoosesACertificateInTheDialog(string key, string result)
+        public void ChoosesACertificateInTheDialog(string key, string result)
         {
             var p = Host.Start("mono", "softoken_signing.exe " + Host.B64(new { type = "CERT", nonce = "1" }), host.ExeDir);
             host.Run("xdotool", "search --sync --onlyvisible --name \"^Danh s\" windowfocus --sync %1 key " + key);
@@ -42,7 +42,7 @@ namespace softoken_signing.Tests
         }
 
         [Fact]
-        public void Job2_SignsEachXmlEnvelopedAtNodeStartNodeKy()
+        public void SignsEachXmlEnvelopedAtNodeStartNodeKy()
         {
             string[] xmls = { "<HoSo><NoiDung>a</NoiDung><CKy_Dvi /></HoSo>", "<TK><A>1</A></TK>" };
             string[] nodeKy = { "CKy_Dvi", "ChuKy" };
@@ -66,7 +66,7 @@ namespace softoken_signing.Tests
         }
 
         [Fact]
-        public void Job3_SignsOneHash()
+        public void SignsOneHash()
         {
             byte[] hash = Sha1("to khai");
             var (answer, _) = host.Sign(new { type = "SIGN", nonce = "3", hashtype = "xml", cert = host.CertBase64, hash = Convert.ToBase64String(hash) });
@@ -76,7 +76,7 @@ namespace softoken_signing.Tests
         }
 
         [Fact]
-        public void Job4_SignsEachPdfHash()
+        public void SignsEachPdfHash()
         {
             byte[][] hashes = { Sha1("trang 1"), Sha1("trang 2") };
             var (answer, _) = host.Sign(new { type = "SIGN", nonce = "4", hashtype = "hashpdf", cert = host.CertBase64, hash = hashes.Select(Convert.ToBase64String) });
@@ -107,7 +107,7 @@ namespace softoken_signing.Tests
         }
 
         [Fact]
-        public void Job7_RefusesBadMessages()
+        public void RefusesBadMessages()
         {
             var (noNonce, code) = host.Sign(new { type = "SIGN", hashtype = "xml" });
             Assert.Equal("invalid_argument", (string)noNonce["result"]);

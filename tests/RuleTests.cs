@@ -12,7 +12,7 @@ using Xunit;
 
 namespace softoken_signing.Tests
 {
-    /// <summary>Những quy tắc mà các job dựa vào: nén, XML hồ sơ, giao dịch IVAN, ký PDF và Office.</summary>
+    /// <summary>Những quy tắc mà các công việc ký dựa vào: nén, XML hồ sơ, giao dịch IVAN, ký PDF và Office.</summary>
     [Collection("host")]
     public class RuleTests
     {
